@@ -52,6 +52,8 @@ namespace ScreenLinkDesk
             };
             status.ForeColor = Color.FromArgb(160, 175, 190);
             status.AutoSize = true;
+            // The status text holds a literal "&".
+            status.UseMnemonic = false;
             status.Location = new Point(Ui.P(220), Ui.P(12));
             Button end = Ui.MakeButton("End session", true);
             end.BackColor = Color.FromArgb(192, 57, 43);
@@ -313,6 +315,8 @@ namespace ScreenLinkDesk
                             byte[] jpg = rd.ReadBytes(len);
                             try
                             {
+                                // libgdiplus (Mono) would SourceCopy outside the tile too, clearing the others.
+                                g.SetClip(new Rectangle(rx, ry, rw, rh));
                                 using (MemoryStream bs = new MemoryStream(jpg))
                                 using (Image img = Image.FromStream(bs))
                                     g.DrawImage(img, new Rectangle(rx, ry, rw, rh));
