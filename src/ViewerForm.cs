@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 
 // Viewer window for the controller: shows streamed frames, forwards mouse /
@@ -179,9 +180,9 @@ namespace ScreenLinkDesk
             // The floor of 1 ms avoids dividing by zero. With 30 frames in 1.5 s this shows 20
             // fps.
             double secs = Math.Max(0.001, (now - lastFpsTick) / 1000.0);
-            string perf = string.Format("{0:0} fps · {1:0} KB/s", frames / secs, bytes / 1024.0 / secs);
+            string perf = string.Format("{0:0} fps · {1:0} KB/s", Interlocked.Exchange(ref frames, 0) / secs, Interlocked.Exchange(ref bytes, 0) / 1024.0 / secs);
             // Counters reset on each call, so every report is an average since the previous one.
-            frames = 0; bytes = 0; lastFpsTick = now;
+            lastFpsTick = now;
             status.Text = (allow ? "Mouse & keyboard control: ON" : "View only (the other side has not allowed control)") + "     " + perf;
         }
 
@@ -326,8 +327,8 @@ namespace ScreenLinkDesk
                     }
                     view.RemoteCursor = new Point(cx, cy);
                 }
-                frames++;
-                bytes += data.Length;
+                Interlocked.Increment(ref frames);
+                Interlocked.Add(ref bytes, data.Length);
                 // Ack every received sequence number (keyframes and incrementals alike)
                 // so the other side's image-loss detection advances.
                 relay.Send(J.M("t", "ack", "sid", sid, "seq", seq));
